@@ -382,3 +382,6 @@ public sealed class PrecisionTouchpad : IDisposable
         [FieldOffset(22)] public ushort Usage;
     }
 }
+
+/// <summary>One finger on the touchpad, with its position normalized to 0–1 on each axis.</summary>
+public readonly record struct TouchpadContact(int Id, double X, double Y);

@@ -52,14 +52,6 @@ public enum CpuBenchmarkPhase
     Sustained,
 }
 
-public enum GpuBenchmarkStage
-{
-    Initializing,
-    WarmUp,
-    Measuring,
-    Sustained,
-}
-
 public enum DisplayTestPhase
 {
     ColorSweep,

@@ -84,3 +84,12 @@ public sealed class AppSettingsService : IAppSettingsService
         }
     }
 }
+
+/// <summary>The settings that the app reads at start and changes from its screens.</summary>
+public interface IAppSettingsService
+{
+    AppSettings Current { get; }
+    void SetLanguage(AppLanguage language);
+    void SetPawnIoNoticeDismissed(bool dismissed);
+    void SetDismissedUpdateVersion(string version);
+}

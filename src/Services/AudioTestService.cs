@@ -253,3 +253,16 @@ public sealed class AudioTestService : IAudioTestService, IDisposable
         }
     }
 }
+
+public interface IAudioTestService
+{
+    float Volume { get; set; }
+    TimeSpan TrackPosition { get; set; }
+    TimeSpan TrackDuration { get; }
+    AudioChannel TrackChannel { get; set; }
+    void PlayChannelTone(AudioChannel channel, double frequencyHz = 440);
+    void PlayTrack(AudioChannel channel);
+    void PauseTrack();
+    void ResumeTrack();
+    void Stop();
+}

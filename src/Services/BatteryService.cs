@@ -98,3 +98,8 @@ public sealed class BatteryService : IBatteryService
         return result;
     }
 }
+
+public interface IBatteryService
+{
+    BatteryHealthResult GetBatteryHealth();
+}

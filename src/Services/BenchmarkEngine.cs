@@ -605,3 +605,11 @@ public sealed class BenchmarkEngine : IBenchmarkEngine
         }
     }
 }
+
+public interface IBenchmarkEngine
+{
+    Task<CpuBenchmarkResult> RunCpuStressTestAsync(
+        TimeSpan duration,
+        IProgress<CpuBenchmarkProgress> progress,
+        CancellationToken cancellationToken);
+}

@@ -149,3 +149,10 @@ public sealed class BenchmarkSessionStore : IBenchmarkSessionStore
         }
     }
 }
+
+public interface IBenchmarkSessionStore
+{
+    BenchmarkSession? LoadResumable();
+    void Save(BenchmarkSession session);
+    void Clear();
+}

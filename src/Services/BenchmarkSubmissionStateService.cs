@@ -122,3 +122,11 @@ public sealed class BenchmarkSubmissionStateService : IBenchmarkSubmissionStateS
     private string UploadedRunsPath(string siteDomain) =>
         Path.Combine(_dir, $"uploaded-runs-{new string(siteDomain.Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '.').ToArray())}.txt");
 }
+
+public interface IBenchmarkSubmissionStateService
+{
+    FinalBenchmarkReport? LoadAccumulatedReport();
+    void SaveAccumulatedReport(FinalBenchmarkReport report);
+    IReadOnlySet<string> LoadUploadedRunIds(string siteDomain);
+    void MarkRunsUploaded(string siteDomain, IEnumerable<string> runIds);
+}

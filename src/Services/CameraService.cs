@@ -115,3 +115,11 @@ public sealed class CameraService : ICameraService
     /// </summary>
     public void Dispose() => Stop();
 }
+
+public interface ICameraService : IDisposable
+{
+    event EventHandler<BitmapSource>? FrameReceived;
+    IReadOnlyList<string> GetAvailableCameras();
+    void Start(int deviceIndex = 0);
+    void Stop();
+}

@@ -72,3 +72,10 @@ public sealed class DeviceReportStateService : IDeviceReportStateService
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(raw)));
     }
 }
+
+public interface IDeviceReportStateService
+{
+    bool IsAlreadyReported(string siteDomain, DeviceProfile device);
+    void MarkReported(string siteDomain, DeviceProfile device);
+    void Clear();
+}

@@ -5,6 +5,7 @@
  * and scores come out in the same order. Numbers pass through one invariant-culture format and
  * every field through minimal quoting before AppendRow joins them.
  */
+using System.IO;
 using System.Text;
 using GallaVia.Models;
 
@@ -169,4 +170,12 @@ public sealed class ExternalBenchmarkCsvService : IExternalBenchmarkCsvService
         // ""hi""".
         return "\"" + field.Replace("\"", "\"\"") + "\"";
     }
+}
+
+public interface IExternalBenchmarkCsvService
+{
+    void WriteResults(
+        IReadOnlyDictionary<ExternalBenchmarkApp, ExternalBenchmarkResult> results,
+        FinalBenchmarkReport? weldavanReport = null,
+        StorageBenchmarkResult? ssdResult = null);
 }

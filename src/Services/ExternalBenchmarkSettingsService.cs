@@ -145,4 +145,13 @@ namespace GallaVia.Services
             catch (IOException) { }
         }
     }
+
+    public interface IExternalBenchmarkSettingsService
+    {
+        ExternalBenchmarkAppSettings Get(ExternalBenchmarkApp app);
+        void SetExePath(ExternalBenchmarkApp app, string? exePath);
+        void SetResult(ExternalBenchmarkApp app, ExternalBenchmarkResult result);
+        void AddPendingResult(ExternalBenchmarkApp app, PendingGeekbenchResult pending);
+        void RemovePendingResult(ExternalBenchmarkApp app, string url);
+    }
 }

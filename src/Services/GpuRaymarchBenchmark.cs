@@ -15,6 +15,7 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using GallaVia.Helpers;
 using DxgiFormat = Vortice.DXGI.Format;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 using Vortice.D3DCompiler;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
@@ -375,8 +376,8 @@ public sealed class GpuRaymarchBenchmark : IGpuRaymarchBenchmark
         var adapterEntry = GpuAdapterLocator.OpenHighPerformanceAdapter()
             ?? throw new InvalidOperationException(
                 "No hardware graphics adapter was found — the GPU test needs a Direct3D 11 capable GPU.");
-        using var factory = adapterEntry.Factory;
-        using var adapter = adapterEntry.Adapter;
+        using var factory = adapterEntry.factory;
+        using var adapter = adapterEntry.adapter;
         var adapterDescription = adapter.Description1;
         // Opened with the adapter's PCI identifiers. When it yields null, the caller's fallback
         // becomes the telemetry source, and when both are null no sampling thread starts.
@@ -1359,4 +1360,14 @@ public sealed class GpuRaymarchBenchmark : IGpuRaymarchBenchmark
             // A preview failure must never invalidate a finished score; the tile keeps its last image.
         }
     }
+}
+
+public interface IGpuRaymarchBenchmark
+{
+    Task<GpuRaymarchRunResult> RunAsync(
+        TimeSpan totalDuration,
+        IProgress<GpuRenderProgress>? progress,
+        Action<System.Windows.Media.Imaging.BitmapSource>? previewReady,
+        CancellationToken cancellationToken,
+        Func<GpuTelemetryReading?>? fallbackTelemetry = null);
 }

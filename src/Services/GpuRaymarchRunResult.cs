@@ -92,24 +92,24 @@ public sealed class GpuRaymarchRunResult
     /// Mean frame work in hardware milliseconds. Null when timestamps were
     /// unavailable. Reported alongside, never instead of, the wall median.
     /// </summary>
-    public double? TimestampMeanFrameMs { get; init; }
+    public double? TimestampMeanFrameMs { get; set; }
 
     /// <summary>
     /// GPU-busy share of wall time: Σ timestamp work ÷ per-frame wall time. Below
     /// 1.0 means the host left the queue idle between frames, which is
     /// presentation cost rather than shader cost.
     /// </summary>
-    public double? GpuBusyShare { get; init; }
+    public double? GpuBusyShare { get; set; }
 
     /// <summary>
     /// Mean sustained wall per frame, reported alongside the pass median
     /// (<see cref="MedianPassFrameMs"/>). Null means no sustained measurement
     /// was completed.
     /// </summary>
-    public double? SustainedMeanFrameMs { get; init; }
+    public double? SustainedMeanFrameMs { get; set; }
 
-    public int SustainedFrames { get; init; }
-    public double TotalSeconds { get; init; }
+    public int SustainedFrames { get; set; }
+    public double TotalSeconds { get; set; }
     public int WarmUpFrames { get; init; }
     public double WarmUpSeconds { get; init; }
 
@@ -132,10 +132,10 @@ public sealed class GpuRaymarchRunResult
     /// These stay null when not set, and a consumer should treat null as unknown rather than as
     /// zero.
     /// </summary>
-    public string? TelemetrySource { get; init; }
-    public double? MaxGraphicsClockMHz { get; init; }
-    public double? DefaultPowerLimitWatts { get; init; }
-    public double? MaxPowerLimitWatts { get; init; }
+    public string? TelemetrySource { get; set; }
+    public double? MaxGraphicsClockMHz { get; set; }
+    public double? DefaultPowerLimitWatts { get; set; }
+    public double? MaxPowerLimitWatts { get; set; }
 
     /// <summary>
     /// What ended the warm-up phase, reported verbatim so a reader can tell a
@@ -184,14 +184,14 @@ public sealed class GpuRaymarchRunResult
     /// Each entry pairs an interval length in seconds with the mean frame time over it and the
     /// number of samples behind that mean, so a reader can judge how much each point rests on.
     /// </summary>
-    public IReadOnlyList<(double IntervalSeconds, double MeanFrameMs, int Samples)> SustainedCurve { get; init; } = [];
-    public IReadOnlyList<GpuTelemetrySample> Telemetry { get; init; } = [];
+    public IReadOnlyList<(double IntervalSeconds, double MeanFrameMs, int Samples)> SustainedCurve { get; set; } = [];
+    public IReadOnlyList<GpuTelemetrySample> Telemetry { get; set; } = [];
     /// <summary>
     /// The start and end power snapshots are set independently, so a comparison between them needs
     /// both to be present.
     /// </summary>
-    public GallaVia.Helpers.PowerStatusSnapshot? PowerAtStart { get; init; }
-    public GallaVia.Helpers.PowerStatusSnapshot? PowerAtEnd { get; init; }
+    public GallaVia.Helpers.PowerStatusSnapshot? PowerAtStart { get; set; }
+    public GallaVia.Helpers.PowerStatusSnapshot? PowerAtEnd { get; set; }
 
     /// <summary>
     /// Recomputed on each access by filtering Telemetry to the Measuring stage, so samples from

@@ -45,4 +45,13 @@ namespace GallaVia.Services
     /// </summary>
     public readonly record struct GpuFrameTiming(
         int FrameIndex, double WallMs, double SubmitMs, double WaitMs, double? GpuMs, double? SceneGpuMs);
+
+    /// <summary>The stages of a GPU run, as GpuRenderProgress reports them.</summary>
+    public enum GpuBenchmarkStage
+    {
+        Initializing,
+        WarmUp,
+        Measuring,
+        Sustained,
+    }
 }

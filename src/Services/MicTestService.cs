@@ -118,3 +118,11 @@ public sealed class MicTestService : IMicTestService, IDisposable
         Stop();
     }
 }
+
+public interface IMicTestService : IDisposable
+{
+    event EventHandler<MicLevelEventArgs>? LevelUpdated;
+    IReadOnlyList<string> GetAvailableMicrophones();
+    void Start(int deviceIndex = 0);
+    void Stop();
+}

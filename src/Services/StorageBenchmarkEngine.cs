@@ -847,3 +847,23 @@ public sealed partial class StorageBenchmarkEngine : IStorageBenchmarkEngine
     }
 
 }
+
+public interface IStorageBenchmarkEngine
+{
+    Task<StorageBenchmarkResult> RunAsync(
+        string targetFolder,
+        IProgress<StorageBenchmarkProgress>? progress,
+        CancellationToken cancellationToken);
+}
+
+/// <summary>A storage run that failed for a known reason, carried as the failure category.</summary>
+public sealed class StorageBenchmarkException : IOException
+{
+    public StorageBenchmarkException(StorageBenchmarkFailure reason, string message, Exception? inner)
+        : base(message, inner)
+    {
+        Reason = reason;
+    }
+
+    public StorageBenchmarkFailure Reason { get; }
+}

@@ -60,3 +60,9 @@ public sealed class StorageResultStore : IStorageResultStore
         }
     }
 }
+
+public interface IStorageResultStore
+{
+    StorageBenchmarkResult? Load();
+    void Save(StorageBenchmarkResult result);
+}

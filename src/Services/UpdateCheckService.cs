@@ -212,3 +212,9 @@ public sealed class UpdateCheckService : IUpdateCheckService, IDisposable
     /// </summary>
     public void Dispose() => _http.Dispose();
 }
+
+public interface IUpdateCheckService
+{
+    Version CurrentVersion { get; }
+    Task<AppUpdateInfo?> CheckAsync(SiteProfile site, CancellationToken cancellationToken = default);
+}
