@@ -314,6 +314,78 @@ public sealed partial class StorageBenchmarkEngine : IStorageBenchmarkEngine
         CancellationToken cancellationToken)
         => Task.Run(() => RunCoreAsync(targetFolder, progress, cancellationToken), cancellationToken);
 
+    // Name of the test file created in the target folder and deleted when the run ends.
+    private const string TestFileName = "GallaVia-storage-test.bin";
+
+    // Prepares the test file, measures every profile in order with a settle pause between tests,
+    // and deletes the file on every exit.
+    private static async Task<StorageBenchmarkResult> RunCoreAsync(
+        string targetFolder,
+        IProgress<StorageBenchmarkProgress>? progress,
+        CancellationToken cancellationToken)
+    {
+        EnsureTargetIsUsable(targetFolder);
+        var overall = Stopwatch.StartNew();
+        var plannedSeconds = EstimatedPrepareSeconds
+            + Profiles.Length * RunsPerTest * MeasureDuration.TotalSeconds
+            + (Profiles.Length - 1) * SettleInterval.TotalSeconds;
+        var reporter = new ProgressReporter(progress, overall, plannedSeconds);
+        var path = Path.Combine(targetFolder, TestFileName);
+        using var writeSource = new AlignedBuffer(WriteSourceBytes, SectorAlignment);
+        // Random content, so a drive that compresses or deduplicates gains nothing.
+        Random.Shared.NextBytes(writeSource.GetSpan());
+        var measured = new RunMeasurement[Profiles.Length];
+
+        try
+        {
+            using (var handle = OpenDirectOverlappedHandle(path, CreateAlways))
+            {
+                await PrepareFileAsync(handle, writeSource, reporter, cancellationToken).ConfigureAwait(false);
+                for (var i = 0; i < Profiles.Length && !Profiles[i].IsRandom; i++)
+                {
+                    if (i > 0) await SettleAsync(reporter, cancellationToken).ConfigureAwait(false);
+                    measured[i] = await RunSequentialTestAsync(
+                        handle, Profiles[i], writeSource, reporter, cancellationToken).ConfigureAwait(false);
+                }
+            }
+
+            // The random tests open the file themselves, exclusively, so the handle above is closed.
+            for (var i = 0; i < Profiles.Length; i++)
+            {
+                var profile = Profiles[i];
+                if (!profile.IsRandom) continue;
+                await SettleAsync(reporter, cancellationToken).ConfigureAwait(false);
+                measured[i] = await RunOnDedicatedThread(() => profile.QueueDepth > 1
+                    ? RunRandomTest(path, profile, writeSource, reporter, cancellationToken)
+                    : RunRandomQ1Test(path, profile, writeSource, reporter, cancellationToken)).ConfigureAwait(false);
+            }
+        }
+        finally
+        {
+            try { File.Delete(path); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+        }
+
+        RunMeasurement Of(TestProfile profile) => measured[Array.IndexOf(Profiles, profile)];
+        return new StorageBenchmarkResult
+        {
+            TargetFolder = targetFolder,
+            SeqReadMBps = Of(SequentialRead).MBps,
+            SeqWriteMBps = Of(SequentialWrite).MBps,
+            RandomReadMBps = Of(RandomRead).MBps,
+            RandomWriteMBps = Of(RandomWrite).MBps,
+            RandomReadIOPS = Of(RandomRead).Iops,
+            RandomWriteIOPS = Of(RandomWrite).Iops,
+            SeqRead = Of(SequentialRead).ToModel(),
+            SeqWrite = Of(SequentialWrite).ToModel(),
+            RandomQ32Read = Of(RandomRead).ToModel(),
+            RandomQ32Write = Of(RandomWrite).ToModel(),
+            RandomQ1Read = Of(RandomQ1Read).ToModel(),
+            RandomQ1Write = Of(RandomQ1Write).ToModel(),
+            DurationSeconds = overall.Elapsed.TotalSeconds,
+        };
+    }
+
     // Fails before any write when the folder is missing, its drive isn't ready or it lacks
     // room for the test file plus a margin.
     private static void EnsureTargetIsUsable(string targetFolder)
@@ -672,6 +744,119 @@ public sealed partial class StorageBenchmarkEngine : IStorageBenchmarkEngine
 
             CloseHandle(port);
         }
+    }
+
+    // One timed pass of a queued random profile: every free slot gets a request at a random
+    // block, and each completion frees its slot for the next request until MeasureDuration ends.
+    // reusable is true once no request is outstanding, so the caller may free the memory.
+    private static unsafe RunMeasurement RunRandomPass(
+        SafeFileHandle handle,
+        nint port,
+        TestProfile profile,
+        AlignedBuffer writeSource,
+        NativeOverlapped* opsPtr,
+        byte* dataPtr,
+        OverlappedEntry* entriesPtr,
+        long[] issuedTicks,
+        string phase,
+        ProgressReporter reporter,
+        CancellationToken cancellationToken,
+        out bool reusable)
+    {
+        var units = TestFileSizeBytes / profile.BlockSize;
+        var sourceSlices = WriteSourceBytes / profile.BlockSize;
+        var measureTicks = (long)(MeasureDuration.TotalSeconds * Stopwatch.Frequency);
+        var progressStep = Stopwatch.Frequency * ProgressIntervalMs / 1000;
+        var nextProgressTicks = progressStep;
+        var freeSlots = new Queue<int>(Enumerable.Range(0, profile.QueueDepth));
+        long bytes = 0, operations = 0, latencyTicks = 0, nextSlice = 0;
+        var inFlight = 0;
+        reusable = false;
+        var clock = Stopwatch.StartNew();
+
+        try
+        {
+            while (true)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                while (freeSlots.Count > 0 && clock.ElapsedTicks < measureTicks)
+                {
+                    var slot = freeSlots.Dequeue();
+                    var offset = Random.Shared.NextInt64(units) * profile.BlockSize;
+                    var ops = opsPtr + slot;
+                    *ops = new NativeOverlapped
+                    {
+                        OffsetLow = (int)(offset & 0xFFFFFFFFL),
+                        OffsetHigh = (int)(offset >> 32)
+                    };
+                    issuedTicks[slot] = clock.ElapsedTicks;
+                    var ok = profile.IsWrite
+                        ? WriteFile(handle, writeSource.Pointer + (nextSlice++ % sourceSlices) * profile.BlockSize,
+                            (uint)profile.BlockSize, 0, ops)
+                        : ReadFile(handle, dataPtr + slot * profile.BlockSize, (uint)profile.BlockSize, 0, ops);
+                    // An immediate success still posts a completion to the port.
+                    if (!ok && Marshal.GetLastWin32Error() is var error && error != ErrorIoPending)
+                    {
+                        throw Win32Failure(
+                            $"The test file couldn't be {(profile.IsWrite ? "written" : "read")}", error);
+                    }
+
+                    inFlight++;
+                }
+
+                if (inFlight == 0)
+                {
+                    break;
+                }
+
+                if (!GetQueuedCompletionStatusEx(port, entriesPtr, (uint)profile.QueueDepth, out var removed, 1000, false))
+                {
+                    var error = Marshal.GetLastWin32Error();
+                    if (error == WaitTimeout) continue;
+                    throw Win32Failure("Waiting for the test file's requests failed", error);
+                }
+
+                var t = clock.ElapsedTicks;
+                for (var i = 0; i < removed; i++)
+                {
+                    inFlight--;
+                    var entry = entriesPtr[i];
+                    var slot = (int)((NativeOverlapped*)entry.Overlapped - opsPtr);
+                    // Internal holds the request's NTSTATUS; zero is success.
+                    if (entry.Internal != 0)
+                    {
+                        throw new IOException($"A test file request failed (status 0x{entry.Internal:X}).");
+                    }
+
+                    // Only requests that completed inside the measured window count.
+                    if (t <= measureTicks)
+                    {
+                        bytes += entry.BytesTransferred;
+                        operations++;
+                        latencyTicks += t - issuedTicks[slot];
+                    }
+
+                    freeSlots.Enqueue(slot);
+                }
+
+                if (t >= nextProgressTicks)
+                {
+                    nextProgressTicks = t + progressStep;
+                    reporter.Report(phase, bytes / BytesPerMegabyte
+                        / Math.Max((double)Math.Min(t, measureTicks) / Stopwatch.Frequency, 0.001));
+                }
+            }
+        }
+        finally
+        {
+            reusable = DrainRemaining(handle, port, entriesPtr, profile.QueueDepth, ref inFlight);
+        }
+
+        var elapsed = MeasureDuration.TotalSeconds;
+        return new RunMeasurement(
+            bytes / BytesPerMegabyte / elapsed,
+            operations / elapsed,
+            TicksToMilliseconds(latencyTicks, operations));
     }
 
     // CancelIoEx + short waits until nothing is outstanding anymore: true when everything
