@@ -47,7 +47,7 @@ public partial class App : System.Windows.Application
         _hardwareInfoService = new HardwareInfoService();
 
         var site = SiteProfile.For(settingsService.Current.AppLanguage);
-        _authService = new AuthService(site);
+        _authService = new AuthService(site, settingsService.Current.SiteBaseUrl);
         _authService.RegisterUriScheme();
 
         _mainViewModel = new MainViewModel(_hardwareInfoService, _authService, settingsService);

@@ -34,4 +34,11 @@ public sealed class AppSettings
     /// </summary>
     [JsonPropertyName("dismissed_update_version")]
     public string? DismissedUpdateVersion { get; set; }
+
+    /// <summary>
+    /// Points every site call at another base address (e.g. a stand-in server on this machine);
+    /// absent, the sites of SiteProfile are used unchanged.
+    /// </summary>
+    [JsonPropertyName("site_base_url")]
+    public string? SiteBaseUrl { get; set; }
 }
