@@ -363,7 +363,7 @@ public class MainViewModel : ViewModelBase
             new ExternalBenchmarkService(),
             _externalBenchmarkSettingsService,
             hardwareInfo,
-            cancel: () => GoToDashboard(null));
+            goToDashboard: () => GoToDashboard(null));
         // The external run view-model raises RunStarted itself, so navigation to its screen
         // happens however the run was begun.
         ExternalBenchmarkRun.RunStarted += (_, _) =>
