@@ -1,0 +1,93 @@
+using System.Reflection;
+using GallaVia.Models;
+using GallaVia.Services;
+using Xunit;
+
+namespace GallaVia.Tests;
+
+public class EngineTests
+{
+    private sealed class Collect<T> : IProgress<T>
+    {
+        public readonly List<T> Items = new();
+        public void Report(T value) { lock (Items) Items.Add(value); }
+    }
+
+    [Fact]
+    public async Task TheMemoryTestWritesAndVerifiesEveryPattern()
+    {
+        var progress = new Collect<MemoryTestProgress>();
+        var result = await new MemoryTestEngine(1 << 20).RunMemoryTestAsync(progress, CancellationToken.None);
+        Assert.True(result.Passed);
+        Assert.Equal(0, result.ErrorsDetected);
+        Assert.Equal(1 << 20, result.TestedBytes);
+        Assert.True(result.AverageWriteThroughputMBps > 0 && result.AverageReadThroughputMBps > 0);
+        Assert.Equal(9, progress.Items.Count);
+
+        using var cancelled = new CancellationTokenSource();
+        cancelled.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new MemoryTestEngine(1 << 20).RunMemoryTestAsync(progress, cancelled.Token));
+    }
+
+    [Fact]
+    public void DriveHealthFollowsTheWorstReading()
+    {
+        DriveHealthInfo Rate(int windows, bool predicted, int? wear, long? errors)
+        {
+            var drive = new DriveHealthInfo { PercentageUsed = wear };
+            DriveHealthService.Evaluate(drive, windows, predicted, errors);
+            return drive;
+        }
+
+        Assert.Equal(DriveHealthStatus.Unknown, Rate(5, false, null, null).Status);
+        Assert.Equal(DriveHealthStatus.Good, Rate(0, false, 12, 0).Status);
+        var worn = Rate(1, false, 95, 3);
+        Assert.Equal(DriveHealthStatus.Caution, worn.Status);
+        Assert.Equal([DriveHealthIssue.WindowsWarning, DriveHealthIssue.NearingWearLimit, DriveHealthIssue.UncorrectedErrors], worn.Issues);
+        var failing = Rate(1, true, 100, null);
+        Assert.Equal(DriveHealthStatus.Bad, failing.Status);
+        Assert.Equal([DriveHealthIssue.FailurePredicted, DriveHealthIssue.WornOut, DriveHealthIssue.WindowsWarning], failing.Issues);
+    }
+
+    [Fact]
+    public async Task ASecondCopyHandsItsArgumentsToTheFirst()
+    {
+        using var first = new SingleInstanceManager();
+        Assert.True(first.TryAcquire());
+        var received = new TaskCompletionSource<string[]>();
+        first.ActivationArgsReceived += (_, args) => received.TrySetResult(args);
+        first.StartListening();
+
+        await Task.Run(() =>
+        {
+            using var second = new SingleInstanceManager();
+            Assert.False(second.TryAcquire());
+            SingleInstanceManager.ForwardArgsToPrimaryInstance(["weldavan-desktop:?code=1&state=2"]);
+        });
+        Assert.Equal(["weldavan-desktop:?code=1&state=2"], await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    private static readonly string StandIn = typeof(EngineTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+        .Single(a => a.Key == "ExternalBenchmarkStandIn").Value!;
+
+    [Fact]
+    public async Task ExternalProgramsAreRunAndTheirOutputRead()
+    {
+        var service = new ExternalBenchmarkService();
+        var progress = new Collect<ExternalBenchmarkProgress>();
+        Assert.True(await service.RunCinebenchCpuSingleCoreAsync(StandIn, progress, CancellationToken.None) > 0);
+        Assert.Contains(progress.Items, p => p.StatusText.StartsWith("CB "));
+
+        // The stand-in uploads nothing, so no result link comes back: the upload failed.
+        var failed = await Assert.ThrowsAsync<GeekbenchUploadFailedException>(() => service.RunGeekbenchCpuAsync(StandIn, progress, CancellationToken.None));
+        Assert.Contains("Upload failed", failed.Message);
+
+        using var stop = new CancellationTokenSource(50);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.RunCinebenchGpuAsync(StandIn, progress, stop.Token));
+
+        Assert.True(ExternalBenchmarkService.IsGeekbenchResultUrl("https://browser.geekbench.com/v6/cpu/12345"));
+        Assert.False(ExternalBenchmarkService.IsGeekbenchResultUrl("http://browser.geekbench.com/v6/cpu/12345"));
+        Assert.False(ExternalBenchmarkService.IsGeekbenchResultUrl("https://browser.geekbench.com.evil.test/v6/cpu/12345"));
+        Assert.False(ExternalBenchmarkService.IsGeekbenchResultUrl("https://browser.geekbench.com/v6/cpu/latest"));
+    }
+}
