@@ -497,6 +497,7 @@ internal static class StringsEn
             ["Pdf.Name.Gpu"] = "Graphics",
             ["Pdf.Name.Memory"] = "Memory (RAM)",
             ["Pdf.Name.Battery"] = "Battery",
+            ["Pdf.Name.Storage"] = "Storage (SSD)",
             ["Pdf.Name.Display"] = "Display",
             ["Pdf.Name.Keyboard"] = "Keyboard",
             ["Pdf.Name.Health"] = "Device health",

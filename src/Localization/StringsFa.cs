@@ -451,6 +451,7 @@ internal static class StringsFa
             ["Pdf.Name.Gpu"]                = "گرافیک",
             ["Pdf.Name.Memory"]             = "حافظه (RAM)",
             ["Pdf.Name.Battery"]            = "باتری",
+            ["Pdf.Name.Storage"]            = "حافظه ذخیره‌سازی (SSD)",
             ["Pdf.Name.Display"]            = "نمایشگر",
             ["Pdf.Name.Keyboard"]           = "کیبورد",
             ["Pdf.Name.Health"]             = "سلامت دستگاه",

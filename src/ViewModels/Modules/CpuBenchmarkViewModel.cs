@@ -71,6 +71,9 @@ public class CpuBenchmarkViewModel : TestModuleViewModelBase
         _ => Loc.T("Cpu.Phase.Multi"),
     };
 
+    /// <summary>True once a result holds a sustained-load score; the view shows that score only then.</summary>
+    public bool HasSustainedScore => Result?.SustainedScore is not null;
+
     public bool IsUnverified => Result != null && !Result.ResultsVerified;
 
     /// <summary>
