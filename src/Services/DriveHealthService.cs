@@ -104,16 +104,5 @@ public sealed class DriveHealthService : IDriveHealthService
 
     private static string Escape(string? value) => (value ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
 
-    private static List<ManagementBaseObject> Query(string wql, string scope = @"root\cimv2")
-    {
-        try
-        {
-            using var searcher = new ManagementObjectSearcher(scope, wql);
-            return searcher.Get().Cast<ManagementBaseObject>().ToList();
-        }
-        catch (Exception e) when (e is ManagementException or System.Runtime.InteropServices.COMException or PlatformNotSupportedException or UnauthorizedAccessException)
-        {
-            return new List<ManagementBaseObject>();
-        }
-    }
+    private static List<ManagementBaseObject> Query(string wql, string scope = @"root\cimv2") => HardwareInfoService.Query(wql, scope);
 }

@@ -160,7 +160,7 @@ public sealed class HardwareInfoService : IHardwareInfoService
         value is string s && !string.IsNullOrWhiteSpace(s) ? s.Trim() : fallback;
 
     /// <summary>The rows of a WMI query; none where WMI or the class is not there.</summary>
-    private static List<ManagementBaseObject> Query(string wql, string scope = @"root\cimv2")
+    internal static List<ManagementBaseObject> Query(string wql, string scope = @"root\cimv2")
     {
         try
         {
