@@ -63,6 +63,12 @@ public class SiteTests
         auth.SignOut();
         Assert.False(new AuthService(SiteProfile.Weldavan, site.BaseUrl).IsAuthenticated);
         await Assert.ThrowsAsync<InvalidOperationException>(auth.GetUserPointsAsync);
+
+        // A site that does not answer: the sign-in is not completed.
+        site.Dispose();
+        state = new Uri(auth.BeginSignIn(SiteProfile.Weldavan)).Query.Split("state=")[1];
+        await auth.HandleActivationArgs([$"{AuthService.UriScheme}:?code=any&state={state}"]);
+        Assert.Equal(Loc.T("Auth.SignInNotCompleted"), failure);
     }
 
     [Fact]
