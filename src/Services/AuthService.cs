@@ -183,7 +183,7 @@ public sealed class AuthService : IAuthService
             }
 
             response.EnsureSuccessStatusCode();
-            var results = (await ReadAsync<RunsResponse>(response).ConfigureAwait(false))?.Results ?? new List<BenchmarkRunResponseItem>();
+            var results = (await ReadAsync<BenchmarkRunsResponse>(response).ConfigureAwait(false))?.Results ?? new List<BenchmarkRunResponseItem>();
             var accepted = results.Where(r => (r.Stored || r.Duplicate) && !string.IsNullOrEmpty(r.RunId)).Select(r => r.RunId!).ToList();
             return new BenchmarkUploadOutcome(true, accepted, false, results, null);
         }
@@ -191,12 +191,6 @@ public sealed class AuthService : IAuthService
         {
             return BenchmarkUploadOutcome.Failed(e.Message);
         }
-    }
-
-    private sealed class RunsResponse
-    {
-        [System.Text.Json.Serialization.JsonPropertyName("results")]
-        public List<BenchmarkRunResponseItem>? Results { get; set; }
     }
 
     private sealed record StoredSession(string Token, string Domain);
