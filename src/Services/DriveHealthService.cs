@@ -6,6 +6,7 @@
  */
 using System.Management;
 using GallaVia.Models;
+using static GallaVia.Services.HardwareInfoService;
 
 namespace GallaVia.Services;
 
@@ -16,7 +17,6 @@ public interface IDriveHealthService
 
 public sealed class DriveHealthService : IDriveHealthService
 {
-    private const string StorageScope = @"root\Microsoft\Windows\Storage";
     private const int WearLimitPercent = 100;
     private const int NearWearLimitPercent = 90;
 
@@ -30,8 +30,8 @@ public sealed class DriveHealthService : IDriveHealthService
             {
                 DiskNumber = int.TryParse(disk["DeviceId"]?.ToString(), out var number) ? number : -1,
                 Model = disk["FriendlyName"]?.ToString()?.Trim() ?? string.Empty,
-                BusType = Convert.ToInt32(disk["BusType"] ?? 0) switch { 7 => "USB", 11 => "SATA", 17 => "NVMe", 10 => "SAS", 8 => "RAID", _ => "Unknown" },
-                MediaType = Convert.ToInt32(disk["MediaType"] ?? 0) switch { 3 => "HDD", 4 => "SSD", 5 => "SCM", _ => "Unknown" },
+                BusType = BusTypeName(disk["BusType"]),
+                MediaType = MediaTypeName(disk["MediaType"]),
                 SizeGb = Math.Round(Convert.ToDouble(disk["Size"] ?? 0) / 1e9, 1),
             };
 
@@ -103,6 +103,4 @@ public sealed class DriveHealthService : IDriveHealthService
         value is null ? null : (T)Convert.ChangeType(value, typeof(T));
 
     private static string Escape(string? value) => (value ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
-
-    private static List<ManagementBaseObject> Query(string wql, string scope = @"root\cimv2") => HardwareInfoService.Query(wql, scope);
 }

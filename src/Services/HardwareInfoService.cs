@@ -19,7 +19,7 @@ public interface IHardwareInfoService : IDisposable
 
 public sealed class HardwareInfoService : IHardwareInfoService
 {
-    private const string StorageScope = @"root\Microsoft\Windows\Storage";
+    internal const string StorageScope = @"root\Microsoft\Windows\Storage";
     private Timer? _timer;
     private int _sampling;
 
@@ -91,9 +91,9 @@ public sealed class HardwareInfoService : IHardwareInfoService
             specs.StorageDevices.Add(new StorageDeviceInfo
             {
                 Model = Text(disk["FriendlyName"], "Unknown"),
-                MediaType = Convert.ToInt32(disk["MediaType"] ?? 0) switch { 3 => "HDD", 4 => "SSD", 5 => "SCM", _ => "Unknown" },
+                MediaType = MediaTypeName(disk["MediaType"]),
                 CapacityGB = Convert.ToDouble(disk["Size"] ?? 0) / (1024.0 * 1024 * 1024),
-                InterfaceType = Convert.ToInt32(disk["BusType"] ?? 0) switch { 7 => "USB", 11 => "SATA", 17 => "NVMe", 10 => "SAS", 8 => "RAID", _ => "Unknown" },
+                InterfaceType = BusTypeName(disk["BusType"]),
             });
         }
 
@@ -155,6 +155,13 @@ public sealed class HardwareInfoService : IHardwareInfoService
         20 => "DDR", 21 => "DDR2", 24 => "DDR3", 26 => "DDR4", 29 => "LPDDR3",
         30 => "LPDDR4", 34 => "DDR5", 35 => "LPDDR5", _ => null,
     };
+
+    /// <summary>MSFT_PhysicalDisk's MediaType and BusType codes as the specs and drive health name them.</summary>
+    internal static string MediaTypeName(object? code) =>
+        Convert.ToInt32(code ?? 0) switch { 3 => "HDD", 4 => "SSD", 5 => "SCM", _ => "Unknown" };
+
+    internal static string BusTypeName(object? code) =>
+        Convert.ToInt32(code ?? 0) switch { 7 => "USB", 11 => "SATA", 17 => "NVMe", 10 => "SAS", 8 => "RAID", _ => "Unknown" };
 
     private static string Text(object? value, string fallback) =>
         value is string s && !string.IsNullOrWhiteSpace(s) ? s.Trim() : fallback;
