@@ -7,12 +7,6 @@ namespace GallaVia.Tests;
 
 public class EngineTests
 {
-    private sealed class Collect<T> : IProgress<T>
-    {
-        public readonly List<T> Items = new();
-        public void Report(T value) { lock (Items) Items.Add(value); }
-    }
-
     [Fact]
     public async Task TheMemoryTestWritesAndVerifiesEveryPattern()
     {

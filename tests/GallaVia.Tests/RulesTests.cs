@@ -17,12 +17,12 @@ public class RulesTests
     [Fact]
     public async Task ACancelledCpuRunStopsWithItsProgressReported()
     {
-        var progress = new List<CpuBenchmarkProgress>();
+        var progress = new Collect<CpuBenchmarkProgress>();
         using var stop = new CancellationTokenSource(300);
         var engine = new BenchmarkEngine(new HardwareInfoService());
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-            engine.RunCpuStressTestAsync(TimeSpan.FromSeconds(10), new Collect<CpuBenchmarkProgress>(progress), stop.Token));
-        Assert.Contains(progress, p => p.Phase == CpuBenchmarkPhase.MultiCore);
+            engine.RunCpuStressTestAsync(TimeSpan.FromSeconds(10), progress, stop.Token));
+        Assert.Contains(progress.Items, p => p.Phase == CpuBenchmarkPhase.MultiCore);
 
         Assert.Equal(2000.0, BenchmarkEngine.ScoreFromMs(19505, 9752.5, 1000));
         Assert.Equal(0.0, BenchmarkEngine.ScoreFromMs(19505, 0));
@@ -204,10 +204,5 @@ public class RulesTests
         Assert.Equal(TimeSpan.FromMinutes(5), ScreenWasherOptions.ToTimeSpan(ScreenWasherDuration.QuickClean));
         Assert.Equal(TimeSpan.FromMinutes(30), ScreenWasherOptions.ToTimeSpan(ScreenWasherDuration.DeepCycle));
         Assert.Null(ScreenWasherOptions.ToTimeSpan(ScreenWasherDuration.Continuous));
-    }
-
-    private sealed class Collect<T>(List<T> items) : IProgress<T>
-    {
-        public void Report(T value) { lock (items) items.Add(value); }
     }
 }

@@ -16,3 +16,10 @@ internal static class TestData
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
     }
 }
+
+/// <summary>Keeps every progress report, from whichever thread it comes.</summary>
+internal sealed class Collect<T> : IProgress<T>
+{
+    public readonly List<T> Items = new();
+    public void Report(T value) { lock (Items) Items.Add(value); }
+}
