@@ -8,27 +8,26 @@
 using System.Diagnostics;
 using System.Globalization;
 
-var multi = args.Contains("g_CinebenchCpuXTest=true") || args.Contains("g_CinebenchGpuTest=true") || args.Contains("--gpu");
-var single = Score(1);
-var score = multi ? Score(Environment.ProcessorCount) : single;
-
+var all = Environment.ProcessorCount;
 if (args.Any(a => a.StartsWith("g_Cinebench", StringComparison.Ordinal) && a.EndsWith("Test=true", StringComparison.Ordinal)))
 {
-    Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"CB {score:0.00}"));
+    var threads = args.Contains("g_CinebenchCpuXTest=true") || args.Contains("g_CinebenchGpuTest=true") ? all : 1;
+    Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"CB {Score(threads):0.00}"));
     return 0;
 }
 
-if (args.Contains("--cpu") || args.Contains("--gpu"))
+if (args.Contains("--cpu"))
+    Console.WriteLine($"Single-Core Score {Score(1):0}\nMulti-Core Score {Score(all):0}");
+else if (args.Contains("--gpu"))
+    Console.WriteLine($"{args.SkipWhile(a => a != "--gpu").Skip(1).FirstOrDefault() ?? "OpenCL"} Score {Score(all):0}");
+else
 {
-    Console.WriteLine(args.Contains("--cpu")
-        ? $"Single-Core Score {single:0}\nMulti-Core Score {Score(Environment.ProcessorCount):0}"
-        : $"{args.SkipWhile(a => a != "--gpu").Skip(1).FirstOrDefault() ?? "OpenCL"} Score {score:0}");
-    Console.WriteLine("Upload failed: this stand-in has no result browser to upload to.");
-    return 0;
+    Console.Error.WriteLine("Unknown test. Use --cpu, --gpu <api> or g_Cinebench<Cpu1|CpuX|Gpu>Test=true.");
+    return 2;
 }
 
-Console.Error.WriteLine("Unknown test. Use --cpu, --gpu <api> or g_Cinebench<Cpu1|CpuX|Gpu>Test=true.");
-return 2;
+Console.WriteLine("Upload failed: this stand-in has no result browser to upload to.");
+return 0;
 
 // Primes counted below a bound, on each thread, for a fixed time; score = primes per millisecond.
 static double Score(int threads)
