@@ -44,21 +44,23 @@ public class EngineTests
     }
 
     [Fact]
-    public async Task ASecondCopyHandsItsArgumentsToTheFirst()
+    public void ASecondCopyHandsItsArgumentsToTheFirst()
     {
+        // Synchronous on purpose: the mutex belongs to the thread that took it, as the UI thread does in the app.
         using var first = new SingleInstanceManager();
         Assert.True(first.TryAcquire());
         var received = new TaskCompletionSource<string[]>();
         first.ActivationArgsReceived += (_, args) => received.TrySetResult(args);
         first.StartListening();
 
-        await Task.Run(() =>
+        Task.Run(() =>
         {
             using var second = new SingleInstanceManager();
             Assert.False(second.TryAcquire());
             SingleInstanceManager.ForwardArgsToPrimaryInstance(["weldavan-desktop:?code=1&state=2"]);
-        });
-        Assert.Equal(["weldavan-desktop:?code=1&state=2"], await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }).Wait();
+        Assert.True(received.Task.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(["weldavan-desktop:?code=1&state=2"], received.Task.Result);
     }
 
     private static readonly string StandIn = typeof(EngineTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
