@@ -14,7 +14,6 @@ namespace GallaVia.Views.Modules;
 
 public partial class InputTestView : UserControl
 {
-    private const int WM_INPUT = 0x00FF;
     private PrecisionTouchpad? _touchpad;
     private HwndSource? _source;
 
@@ -46,7 +45,7 @@ public partial class InputTestView : UserControl
 
     private IntPtr OnWindowMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-        if (msg == WM_INPUT && _touchpad?.HandleInput(lParam) is { } contacts)
+        if (msg == PrecisionTouchpad.WmInput && _touchpad?.HandleInput(lParam) is { } contacts)
         {
             foreach (var contact in contacts) ViewModel?.RegisterTouchpadPoint(contact.X, contact.Y);
         }
