@@ -12,7 +12,7 @@ namespace GallaVia.ViewModels;
 public static class BenchmarkScoring
 {
     /// <summary>The scoring that GpuBenchmarkViewModel stamps on new GPU results.</summary>
-    private const int GpuScoringVersion = 4;
+    public const int GpuScoringVersion = 4;
 
     /// <summary>Mean of the hardware checks that gave a result; null when none did.</summary>
     public static double? CalculateHealthScore(FinalBenchmarkReport report)

@@ -273,7 +273,7 @@ namespace GallaVia.ViewModels.Modules
             // readings the default 0 fails the positive test and the field is null.
             var result = new GpuBenchmarkResult
             {
-                ScoringVersion = 4,
+                ScoringVersion = BenchmarkScoring.GpuScoringVersion,
                 RunId = Guid.NewGuid().ToString("D"),
                 MeasuredAtUtc = measuredAtUtc ?? DateTime.UtcNow,
                 AdapterName = run.AdapterName,
