@@ -170,7 +170,10 @@ public sealed class AuthService : IAuthService
         }
     }
 
-    /// <summary>An older site without the runs endpoint (404) gets the legacy row instead.</summary>
+    /// <summary>
+    /// An older site without the runs endpoint (404) gets the legacy row instead; once it takes
+    /// that row, every run of the payload counts as accepted.
+    /// </summary>
     public async Task<BenchmarkUploadOutcome> SubmitBenchmarkRunsAsync(BenchmarkUploadPayload payload, object? legacy)
     {
         try
@@ -179,7 +182,7 @@ public sealed class AuthService : IAuthService
             if (response.StatusCode == HttpStatusCode.NotFound && legacy is not null)
             {
                 using var legacyResponse = await SendAsync(HttpMethod.Post, "benchmark", legacy).ConfigureAwait(false);
-                return new BenchmarkUploadOutcome(true, Array.Empty<string>(), true, Array.Empty<BenchmarkRunResponseItem>(), null);
+                return new BenchmarkUploadOutcome(true, payload.Runs.Select(r => r.RunId).ToList(), true, Array.Empty<BenchmarkRunResponseItem>(), null);
             }
 
             response.EnsureSuccessStatusCode();
@@ -235,9 +238,10 @@ public sealed class AuthService : IAuthService
 
     private SiteProfile Resolve(SiteProfile site) => _baseUrlOverride is null ? site : site with { BaseUrl = _baseUrlOverride };
 
+    /// <summary>A failed sign-in leaves a session that is already held signed in.</summary>
     private void Fail(string key)
     {
-        State = AuthState.Error;
+        State = _token is null ? AuthState.Error : AuthState.SignedIn;
         SignInFailed?.Invoke(this, Loc.T(key));
     }
 

@@ -3,6 +3,9 @@
  * update check run against this machine. Point the app at it with "site_base_url" in settings.json.
  * The sign-in page hands back a one-time code at once (no accounts, no passwords); points are
  * never granted, so every paid start is refused; uploads are kept in memory for this run only.
+ * The update check offers the version in GALLAVIA_LATEST_VERSION (with the ';'-separated lines of
+ * GALLAVIA_UPDATE_NOTES as its notes) and no update while that setting is empty; the app itself
+ * compares the offer with its own version.
  */
 using System.Collections.Concurrent;
 using System.Net;
@@ -19,10 +22,14 @@ public sealed class SiteStandInServer : IDisposable
     private readonly ConcurrentDictionary<string, byte> _codes = new();
     private readonly ConcurrentDictionary<string, byte> _tokens = new();
     private readonly ConcurrentDictionary<string, byte> _runIds = new();
+    private readonly string? _latestVersion;
+    private readonly string[] _notes;
 
-    public SiteStandInServer(string baseUrl)
+    public SiteStandInServer(string baseUrl, string? latestVersion = null, params string[] notes)
     {
         BaseUrl = baseUrl.TrimEnd('/');
+        _latestVersion = string.IsNullOrWhiteSpace(latestVersion) ? null : latestVersion.Trim();
+        _notes = notes;
         _listener.Prefixes.Add(BaseUrl + "/");
         _listener.Start();
         _ = Task.Run(ServeAsync);
@@ -32,9 +39,11 @@ public sealed class SiteStandInServer : IDisposable
 
     public static void Main(string[] args)
     {
-        using var server = new SiteStandInServer(args.FirstOrDefault() ?? "http://localhost:5088");
-        Console.WriteLine($"Site stand-in at {server.BaseUrl}; press Enter to stop.");
-        Console.ReadLine();
+        using var server = new SiteStandInServer(args.FirstOrDefault() ?? "http://localhost:5088",
+            Environment.GetEnvironmentVariable("GALLAVIA_LATEST_VERSION"),
+            (Environment.GetEnvironmentVariable("GALLAVIA_UPDATE_NOTES") ?? "").Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries));
+        Console.WriteLine($"Site stand-in at {server.BaseUrl}; stop it with Ctrl+C.");
+        Thread.Sleep(Timeout.Infinite);
     }
 
     public void Dispose() => _listener.Close();
@@ -74,7 +83,12 @@ public sealed class SiteStandInServer : IDisposable
         var body = request.HasEntityBody ? JsonNode.Parse(request.InputStream) : null;
         if (route == "GET app-update")
         {
-            await WriteAsync(response, new JsonObject { ["available"] = false });
+            await WriteAsync(response, new JsonObject
+            {
+                ["available"] = _latestVersion is not null,
+                ["version"] = _latestVersion,
+                ["notes"] = new JsonObject { ["en"] = new JsonArray(_notes.Select(n => (JsonNode?)n).ToArray()) },
+            });
             return;
         }
 

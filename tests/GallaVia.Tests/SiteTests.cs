@@ -12,14 +12,16 @@ namespace GallaVia.Tests;
 /// <summary>Sign-in, points, device report and upload against the site stand-in on this machine.</summary>
 public class SiteTests
 {
-    private static SiteStandInServer StartSite()
+    private static string FreeUrl()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        return new SiteStandInServer($"http://localhost:{port}");
+        return $"http://localhost:{port}";
     }
+
+    private static SiteStandInServer StartSite() => new(FreeUrl());
 
     /// <summary>What the browser does: opens the sign-in page and follows it to the app's link.</summary>
     private static async Task<string> OpenSignInPage(string url)
@@ -49,11 +51,20 @@ public class SiteTests
         var deduction = await auth.DeductPointsForTestAsync(isFullTest: true);
         Assert.False(deduction.Success);
         Assert.False(string.IsNullOrEmpty(deduction.Message));
-        Assert.True(await auth.ReportDeviceAsync(new DeviceProfile()));
 
-        // The same link again: its state was used up.
+        // The device as the app reports it, once per site.
+        var device = DeviceProfile.FromSpecs(new SystemSpecs { Manufacturer = "Maker Inc.", Model = "Book 14", CpuName = "Test CPU", CpuCores = 8, CpuThreads = 16 });
+        var reports = new DeviceReportStateService();
+        reports.Clear();
+        Assert.False(reports.IsAlreadyReported(auth.ActiveSite.Domain, device));
+        Assert.True(await auth.ReportDeviceAsync(device));
+        reports.MarkReported(auth.ActiveSite.Domain, device);
+        Assert.True(reports.IsAlreadyReported(auth.ActiveSite.Domain, device));
+
+        // The same link again: its state was used up, and the session that is held stays signed in.
         await auth.HandleActivationArgs([link]);
         Assert.Equal(Loc.T("Auth.SignInLinkRejected"), failure);
+        Assert.Equal(AuthState.SignedIn, auth.State);
 
         // A fresh state with a code that the site never issued.
         var state = new Uri(auth.BeginSignIn(SiteProfile.Weldavan)).Query.Split("state=")[1];
@@ -80,7 +91,7 @@ public class SiteTests
         var report = new FinalBenchmarkReport
         {
             Specs = new SystemSpecs { CpuName = "Test CPU", CpuCores = 8, RamCapacityGB = 15.86 },
-            CpuResult = new CpuBenchmarkResult { RunId = "cpu-1", Score = 5000 },
+            CpuResult = new CpuBenchmarkResult { RunId = "cpu-1", Score = 5000, ResultsVerified = true },
             GpuResult = new GpuBenchmarkResult { RunId = "gpu-1", AverageFps = 90 },
         };
 
@@ -94,6 +105,29 @@ public class SiteTests
         Assert.Null(BenchmarkUploadBuilder.Build(report, "A", "1.0", outcome.AcceptedRunIds.ToHashSet(), "laptop"));
         var again = await auth.SubmitBenchmarkRunsAsync(payload, null);
         Assert.All(again.Results, r => Assert.True(r.Duplicate));
+
+        // An older site without benchmark/runs takes the legacy row: its runs count as uploaded,
+        // and a refused legacy row marks none.
+        var legacyStatus = 200;
+        using var older = new HttpListener();
+        var olderUrl = FreeUrl();
+        older.Prefixes.Add(olderUrl + "/");
+        older.Start();
+        _ = Task.Run(async () =>
+        {
+            while (older.IsListening)
+            {
+                var context = await older.GetContextAsync();
+                context.Response.StatusCode = context.Request.Url!.AbsolutePath.EndsWith("/benchmark/runs") ? 404 : legacyStatus;
+                context.Response.Close();
+            }
+        });
+        var onOlder = new AuthService(SiteProfile.Weldavan, olderUrl);
+        var legacy = await onOlder.SubmitBenchmarkRunsAsync(payload, BenchmarkUploadBuilder.BuildLegacy(report, "A"));
+        Assert.True(legacy.UsedLegacyEndpoint);
+        Assert.Equal(["cpu-1", "gpu-1"], legacy.AcceptedRunIds);
+        legacyStatus = 500;
+        Assert.Empty((await onOlder.SubmitBenchmarkRunsAsync(payload, BenchmarkUploadBuilder.BuildLegacy(report, "A"))).AcceptedRunIds);
     }
 
     private sealed class UpdateSite(HttpStatusCode status, string body) : HttpMessageHandler
@@ -108,11 +142,19 @@ public class SiteTests
         async Task<AppUpdateInfo?> Check(string body, HttpStatusCode status = HttpStatusCode.OK) =>
             await new UpdateCheckService(new UpdateSite(status, body), new Version(1, 2, 0)).CheckAsync(SiteProfile.Weldavan);
 
-        var newer = await Check("""{"available":true,"version":"1.3","download_url":"https://dl.weldavan.example/app.exe","file_size":-5,"notes":{"en":["Faster"," "]}}""");
-        Assert.Equal(new Version(1, 3, 0, 0), newer?.Version);
+        // The site stand-in offers its latest version; the app takes it only while it is newer.
+        using (var site = new SiteStandInServer(FreeUrl(), "1.3", "Faster", " "))
+        {
+            var at = SiteProfile.Weldavan with { BaseUrl = site.BaseUrl };
+            var offered = await new UpdateCheckService(null, new Version(1, 2, 0)).CheckAsync(at);
+            Assert.Equal(new Version(1, 3, 0, 0), offered?.Version);
+            Assert.Equal(["Faster"], offered!.NotesEn);
+            Assert.Null(await new UpdateCheckService(null, new Version(1, 3)).CheckAsync(at));
+        }
+
+        var newer = await Check("""{"available":true,"version":"1.3","download_url":"https://dl.weldavan.example/app.exe","file_size":-5}""");
         Assert.True(newer!.IsDirectDownload);
         Assert.Equal(0, newer.FileSizeBytes);
-        Assert.Equal(["Faster"], newer.NotesEn);
 
         var foreign = await Check("""{"available":true,"version":"2.0","download_url":"https://weldavan.example.evil.test/app.exe"}""");
         Assert.Equal("https://weldavan.example", foreign?.DownloadUrl);
