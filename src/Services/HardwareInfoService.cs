@@ -1,10 +1,11 @@
 /*
  * Describes the machine through WMI: the static specs once, and a live sensor snapshot on a timer.
- * Only what Windows itself reports is read (performance counters and thermal zones); a reading
- * that Windows does not offer stays 0. Where WMI is missing, every query gives nothing and the
- * specs keep their "Unknown" defaults.
+ * Only what Windows itself reports is read (performance counters and thermal zones), and an
+ * NVIDIA GPU's temperature, power and clock through NVML; a reading that neither offers stays 0.
+ * Where WMI is missing, every query gives nothing and the specs keep their "Unknown" defaults.
  */
 using System.Management;
+using GallaVia.Helpers;
 using GallaVia.Models;
 
 namespace GallaVia.Services;
@@ -20,6 +21,7 @@ public interface IHardwareInfoService : IDisposable
 public sealed class HardwareInfoService : IHardwareInfoService
 {
     internal const string StorageScope = @"root\Microsoft\Windows\Storage";
+    private readonly Lazy<NvmlReader?> _nvml = new(OpenNvml);
     private Timer? _timer;
     private int _sampling;
 
@@ -122,6 +124,12 @@ public sealed class HardwareInfoService : IHardwareInfoService
         foreach (var engine in Query("SELECT UtilizationPercentage FROM Win32_PerfFormattedData_GPUPerformanceCounters_GPUEngine WHERE Name LIKE '%engtype_3D'"))
             gpuLoad += Convert.ToDouble(engine["UtilizationPercentage"] ?? 0);
         snapshot.GpuLoadPercent = Math.Min(gpuLoad, 100);
+        if (_nvml.Value?.Read() is { } gpu)
+        {
+            snapshot.GpuTemperatureCelsius = gpu.TemperatureCelsius ?? 0;
+            snapshot.GpuPackagePowerWatts = gpu.PowerWatts ?? 0;
+            snapshot.GpuClockMHz = gpu.GraphicsClockMHz ?? 0;
+        }
 
         foreach (var os in Query("SELECT FreePhysicalMemory, TotalVisibleMemorySize FROM Win32_OperatingSystem"))
         {
@@ -148,6 +156,17 @@ public sealed class HardwareInfoService : IHardwareInfoService
     {
         _timer?.Dispose();
         _timer = null;
+        if (_nvml.IsValueCreated) _nvml.Value?.Dispose();
+    }
+
+    /// <summary>NVML for the GPU under test, matched by its PCI ids; null where it is not an NVIDIA GPU.</summary>
+    private static NvmlReader? OpenNvml()
+    {
+        if (GpuAdapterLocator.OpenHighPerformanceAdapter() is not { } owned) return null;
+        using var factory = owned.factory;
+        using var adapter = owned.adapter;
+        var description = adapter.Description1;
+        return NvmlReader.TryOpen((int)description.VendorId, (int)description.DeviceId, (int)description.SubsystemId);
     }
 
     private static string? MemoryTypeName(int smbiosType) => smbiosType switch

@@ -32,6 +32,8 @@ public sealed class MemoryTestEngine : IMemoryTestEngine
     {
         long bytes = _blockBytes ?? Math.Min(MaxBlockBytes, GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 4);
         var block = GC.AllocateUninitializedArray<ulong>((int)Math.Max(1, bytes / sizeof(ulong)));
+        // Touched once, untimed, so the system commits the fresh block before the first timed write.
+        block.AsSpan().Clear();
         long tested = (long)block.Length * sizeof(ulong);
         var total = Stopwatch.StartNew();
         double writeSeconds = 0, readSeconds = 0;

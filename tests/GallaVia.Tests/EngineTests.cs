@@ -11,11 +11,13 @@ public class EngineTests
     public async Task TheMemoryTestWritesAndVerifiesEveryPattern()
     {
         var progress = new Collect<MemoryTestProgress>();
-        var result = await new MemoryTestEngine(1 << 20).RunMemoryTestAsync(progress, CancellationToken.None);
+        var result = await new MemoryTestEngine(64 << 20).RunMemoryTestAsync(progress, CancellationToken.None);
         Assert.True(result.Passed);
         Assert.Equal(0, result.ErrorsDetected);
-        Assert.Equal(1 << 20, result.TestedBytes);
-        Assert.True(result.AverageWriteThroughputMBps > 0 && result.AverageReadThroughputMBps > 0);
+        Assert.Equal(64 << 20, result.TestedBytes);
+        // A fresh block's first timed write must not pay for committing it (then it runs at a
+        // fraction of the read speed instead of above it).
+        Assert.True(result.AverageWriteThroughputMBps > result.AverageReadThroughputMBps / 2);
         Assert.Equal(9, progress.Items.Count);
 
         using var cancelled = new CancellationTokenSource();
@@ -41,6 +43,27 @@ public class EngineTests
         var failing = Rate(1, true, 100, null);
         Assert.Equal(DriveHealthStatus.Bad, failing.Status);
         Assert.Equal([DriveHealthIssue.FailurePredicted, DriveHealthIssue.WornOut, DriveHealthIssue.WindowsWarning], failing.Issues);
+
+        // An NVMe drive's own health log page (02h).
+        DriveHealthInfo FromLog(byte warning, byte spare, long mediaErrors)
+        {
+            var log = new byte[512];
+            (log[0], log[3], log[4]) = (warning, spare, 10);
+            BitConverter.GetBytes(2_000_000L).CopyTo(log, 48);             // data units written
+            BitConverter.GetBytes(7L).CopyTo(log, 144);                    // unsafe shutdowns
+            BitConverter.GetBytes(mediaErrors).CopyTo(log, 160);
+            var drive = new DriveHealthInfo();
+            DriveHealthService.ApplyNvmeHealthLog(drive, log);
+            DriveHealthService.Evaluate(drive, 5, false, null);
+            return drive;
+        }
+
+        var healthy = FromLog(0, 100, 0);
+        Assert.Equal(DriveHealthStatus.Good, healthy.Status);
+        Assert.Equal((100, 10, 1.024, 7L, 0L), (healthy.AvailableSparePercent, healthy.AvailableSpareThresholdPercent, healthy.DataWrittenTb, healthy.UnsafeShutdowns, healthy.MediaErrors));
+        var spent = FromLog(0x09, 5, 2);
+        Assert.Equal(DriveHealthStatus.Bad, spent.Status);
+        Assert.Equal([DriveHealthIssue.SpareBelowThreshold, DriveHealthIssue.ReadOnly, DriveHealthIssue.MediaErrors], spent.Issues);
     }
 
     [Fact]

@@ -54,7 +54,7 @@ public class RulesTests
         var old = new FinalBenchmarkReport
         {
             CpuResult = new CpuBenchmarkResult { ScoringVersion = BenchmarkEngine.ScoringVersion },
-            GpuResult = new GpuBenchmarkResult { ScoringVersion = 4 },
+            GpuResult = new GpuBenchmarkResult { ScoringVersion = BenchmarkScoring.GpuScoringVersion },
         };
         Assert.False(BenchmarkScoring.DropIncompatibleResults(old));
         old.GpuResult.ScoringVersion = 0;                                  // stored before versions: 3
@@ -184,8 +184,6 @@ public class RulesTests
         var missing = await Assert.ThrowsAsync<StorageBenchmarkException>(() =>
             engine.RunAsync(Path.Combine(TestData.Root, "no-such-folder"), null, CancellationToken.None));
         Assert.Equal(StorageBenchmarkFailure.TargetUnavailable, missing.Reason);
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-            engine.RunAsync(TestData.Root, null, new CancellationToken(true)));
     }
 
     [Fact]

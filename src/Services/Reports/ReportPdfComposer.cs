@@ -729,7 +729,7 @@ public static class ReportPdfComposer
 
         if (required > 0)
         {
-            right.Children.Add(Text(Loc.F("Pdf.Coverage", required, total), 11.5, FontWeights.Bold));
+            right.Children.Add(Text(Loc.F("Pdf.Coverage", total, components.Count), 11.5, FontWeights.Bold));
         }
 
         var note = Text(grade == null ? NoGradeNote(r) : Loc.T("Result.VerdictNote"), 10, FontWeights.Medium, Dim, wrap: true);
