@@ -1,7 +1,8 @@
 /*
  * The screen washer's noise: an image filled with random pixels, grey or coloured, that Advance
- * redraws each time the view model asks for a new frame. The buffer is sized to the control on
- * first use and dropped by ReleaseBuffer.
+ * redraws each time the view model asks for a new frame. The buffer follows the control's size:
+ * nothing is drawn while the control has none (collapsed), and a new size gets a new buffer.
+ * ReleaseBuffer drops it.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -20,10 +21,11 @@ public sealed class NoiseSurface : Image
 
     public void Advance(bool useColor)
     {
-        if (_bitmap is null || _pixels is null)
+        // Quarter resolution keeps each frame cheap; Stretch fills the screen with it.
+        int width = (int)(ActualWidth / 4), height = (int)(ActualHeight / 4);
+        if (width <= 0 || height <= 0) return;
+        if (_bitmap is null || _pixels is null || _bitmap.PixelWidth != width || _bitmap.PixelHeight != height)
         {
-            // Quarter resolution keeps each frame cheap; Stretch fills the screen with it.
-            int width = Math.Max(1, (int)(ActualWidth / 4)), height = Math.Max(1, (int)(ActualHeight / 4));
             _bitmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Bgr32, null);
             _pixels = new byte[width * height * 4];
             Source = _bitmap;

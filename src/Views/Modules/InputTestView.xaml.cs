@@ -1,13 +1,15 @@
 /*
  * Feeds the touchpad to the input test: a Precision Touchpad's own contacts through raw input
  * while the view is shown, otherwise the pointer's position over the touch canvas, each as 0-1
- * coordinates for the edge check.
+ * coordinates for the edge check. Points count only in the touchpad step, once the keyboard
+ * result that records the edges exists.
  */
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using GallaVia.Helpers;
+using GallaVia.Models;
 using GallaVia.ViewModels.Modules;
 
 namespace GallaVia.Views.Modules;
@@ -23,6 +25,8 @@ public partial class InputTestView : UserControl
     }
 
     private InputTestViewModel? ViewModel => DataContext as InputTestViewModel;
+
+    private InputTestViewModel? TouchpadStep => ViewModel is { Phase: KeyboardTestPhase.Touchpad } vm ? vm : null;
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
@@ -47,7 +51,7 @@ public partial class InputTestView : UserControl
     {
         if (msg == PrecisionTouchpad.WmInput && _touchpad?.HandleInput(lParam) is { } contacts)
         {
-            foreach (var contact in contacts) ViewModel?.RegisterTouchpadPoint(contact.X, contact.Y);
+            foreach (var contact in contacts) TouchpadStep?.RegisterTouchpadPoint(contact.X, contact.Y);
         }
 
         return IntPtr.Zero;
@@ -57,7 +61,7 @@ public partial class InputTestView : UserControl
     {
         if (_touchpad is not null || TouchCanvas.ActualWidth <= 0 || TouchCanvas.ActualHeight <= 0) return;
         var point = e.GetPosition(TouchCanvas);
-        ViewModel?.RegisterTouchpadPoint(point.X / TouchCanvas.ActualWidth, point.Y / TouchCanvas.ActualHeight);
+        TouchpadStep?.RegisterTouchpadPoint(point.X / TouchCanvas.ActualWidth, point.Y / TouchCanvas.ActualHeight);
     }
 
     private void OnTouchCanvasTouchDown(object sender, TouchEventArgs e) => ViewModel?.RegisterTouchInput();
