@@ -126,7 +126,7 @@ public sealed class DisplaySleepBlocker : IDisposable
 }
 
 
-public sealed record GpuAdapterInfo( string Name, ulong DedicatedVideoMemoryBytes, uint VendorId)
+public sealed record GpuAdapterInfo( string Name, ulong DedicatedVideoMemoryBytes, uint VendorId, uint DeviceId, uint SubsystemId)
 {
     /// <summary>
     /// Converts bytes to GiB. For example, 1,610,612,736 bytes / 1024³ = 1.5.
@@ -215,7 +215,9 @@ public static class GpuAdapterLocator
         return new GpuAdapterInfo(
             Name: desc.Description.Trim(),
             DedicatedVideoMemoryBytes: unchecked((ulong)desc.DedicatedVideoMemory),
-            VendorId: desc.VendorId);
+            VendorId: desc.VendorId,
+            DeviceId: desc.DeviceId,
+            SubsystemId: desc.SubsystemId);
     }
 }
 

@@ -12,6 +12,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using GallaVia.Models;
 using static GallaVia.Services.HardwareInfoService;
+using static GallaVia.Services.StorageBenchmarkEngine;
 
 namespace GallaVia.Services;
 
@@ -149,9 +150,9 @@ public sealed class DriveHealthService : IDriveHealthService
             3, 2, 2, 0,                             // NVMe, a log page, page 02h, no sub-value
             ProtocolDataBytes, NvmeLogBytes, 0, 0, 0, 0, // where the page goes and its length
         ];
-        foreach (uint access in new[] { 0xC0000000u, 0u })
+        foreach (uint access in new[] { GenericRead | GenericWrite, 0u })
         {
-            using var handle = CreateFileW($@"\\.\PhysicalDrive{diskNumber}", access, 3, 0, 3, 0, 0); // shared, existing
+            using var handle = CreateFileW($@"\\.\PhysicalDrive{diskNumber}", access, 3, 0, OpenExisting, 0, 0); // shared read and write
             if (handle.IsInvalid) continue;
             var buffer = new byte[QueryHeaderBytes + ProtocolDataBytes + NvmeLogBytes];
             Buffer.BlockCopy(query, 0, buffer, 0, query.Length * sizeof(uint));
@@ -165,9 +166,6 @@ public sealed class DriveHealthService : IDriveHealthService
 
         return null;
     }
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern SafeFileHandle CreateFileW(string name, uint access, uint share, nint security, uint disposition, uint flags, nint template);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool DeviceIoControl(SafeFileHandle device, uint code, byte[] input, int inputSize, byte[] output, int outputSize, out int returned, nint overlapped);

@@ -160,14 +160,9 @@ public sealed class HardwareInfoService : IHardwareInfoService
     }
 
     /// <summary>NVML for the GPU under test, matched by its PCI ids; null where it is not an NVIDIA GPU.</summary>
-    private static NvmlReader? OpenNvml()
-    {
-        if (GpuAdapterLocator.OpenHighPerformanceAdapter() is not { } owned) return null;
-        using var factory = owned.factory;
-        using var adapter = owned.adapter;
-        var description = adapter.Description1;
-        return NvmlReader.TryOpen((int)description.VendorId, (int)description.DeviceId, (int)description.SubsystemId);
-    }
+    private static NvmlReader? OpenNvml() => GpuAdapterLocator.HighPerformance is { } gpu
+        ? NvmlReader.TryOpen((int)gpu.VendorId, (int)gpu.DeviceId, (int)gpu.SubsystemId)
+        : null;
 
     private static string? MemoryTypeName(int smbiosType) => smbiosType switch
     {

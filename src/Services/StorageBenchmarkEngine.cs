@@ -76,10 +76,10 @@ public sealed partial class StorageBenchmarkEngine : IStorageBenchmarkEngine
     /// CreateFile access rights, dispositions and flags; OpenExisting fails when the file is
     /// missing, and FileFlagOverlapped makes ReadFile/WriteFile return before the transfer ends.
     /// </summary>
-    private const uint GenericRead = 0x80000000;
-    private const uint GenericWrite = 0x40000000;
+    internal const uint GenericRead = 0x80000000;
+    internal const uint GenericWrite = 0x40000000;
     private const uint CreateAlways = 2;
-    private const uint OpenExisting = 3;
+    internal const uint OpenExisting = 3;
     private const uint FileAttributeNormal = 0x80;
     private const uint FileFlagOverlapped = 0x40000000;
     private const uint FileFlagNoBuffering = 0x20000000;
@@ -116,7 +116,7 @@ public sealed partial class StorageBenchmarkEngine : IStorageBenchmarkEngine
     /// as an invalid SafeFileHandle, not an exception.
     /// </summary>
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern SafeFileHandle CreateFileW(
+    internal static extern SafeFileHandle CreateFileW(
         string lpFileName,
         uint dwDesiredAccess,
         uint dwShareMode,
