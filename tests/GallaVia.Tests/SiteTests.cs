@@ -12,16 +12,24 @@ namespace GallaVia.Tests;
 /// <summary>Sign-in, points, device report and upload against the site stand-in on this machine.</summary>
 public class SiteTests
 {
-    private static string FreeUrl()
+    /// <summary>
+    /// Starts a listener on a port that was free a moment ago, and on another one if something
+    /// took that port in between.
+    /// </summary>
+    private static T OnFreePort<T>(Func<string, T> start)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return $"http://localhost:{port}";
+        for (int attempt = 1; ; attempt++)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            try { return start($"http://localhost:{port}"); }
+            catch (HttpListenerException) when (attempt < 5) { }
+        }
     }
 
-    private static SiteStandInServer StartSite() => new(FreeUrl());
+    private static SiteStandInServer StartSite() => OnFreePort(url => new SiteStandInServer(url));
 
     /// <summary>What the browser does: opens the sign-in page and follows it to the app's link.</summary>
     private static async Task<string> OpenSignInPage(string url)
@@ -109,10 +117,13 @@ public class SiteTests
         // An older site without benchmark/runs takes the legacy row: its runs count as uploaded,
         // and a refused legacy row marks none.
         var legacyStatus = 200;
-        using var older = new HttpListener();
-        var olderUrl = FreeUrl();
-        older.Prefixes.Add(olderUrl + "/");
-        older.Start();
+        using var older = OnFreePort(url =>
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url + "/");
+            listener.Start();
+            return listener;
+        });
         _ = Task.Run(async () =>
         {
             while (older.IsListening)
@@ -122,7 +133,7 @@ public class SiteTests
                 context.Response.Close();
             }
         });
-        var onOlder = new AuthService(SiteProfile.Weldavan, olderUrl);
+        var onOlder = new AuthService(SiteProfile.Weldavan, older.Prefixes.Single());
         var legacy = await onOlder.SubmitBenchmarkRunsAsync(payload, BenchmarkUploadBuilder.BuildLegacy(report, "A"));
         Assert.True(legacy.UsedLegacyEndpoint);
         Assert.Equal(["cpu-1", "gpu-1"], legacy.AcceptedRunIds);
@@ -143,7 +154,7 @@ public class SiteTests
             await new UpdateCheckService(new UpdateSite(status, body), new Version(1, 2, 0)).CheckAsync(SiteProfile.Weldavan);
 
         // The site stand-in offers its latest version; the app takes it only while it is newer.
-        using (var site = new SiteStandInServer(FreeUrl(), "1.3", "Faster", " "))
+        using (var site = OnFreePort(url => new SiteStandInServer(url, "1.3", "Faster", " ")))
         {
             var at = SiteProfile.Weldavan with { BaseUrl = site.BaseUrl };
             var offered = await new UpdateCheckService(null, new Version(1, 2, 0)).CheckAsync(at);
