@@ -1,23 +1,19 @@
 /*
  * Lets a view show a localized format string filled with bound values: the converter parameter
- * is the string's key, and the bound value (or the values of a MultiBinding) fill it through
- * Loc.F.
+ * is the string's key, and the values of a MultiBinding fill it through Loc.F. A view adds a
+ * binding to Loc.Instance.Language, which the format ignores, so the text follows a language
+ * switch; while any value is not there yet, the text stays empty.
  */
 using System.Globalization;
+using System.Windows;
 using System.Windows.Data;
 
 namespace GallaVia.Localization;
 
-public sealed class LocFormatConverter : IValueConverter, IMultiValueConverter
+public sealed class LocFormatConverter : IMultiValueConverter
 {
-    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        Loc.F((string)parameter!, value);
-
     public object Convert(object?[] values, Type targetType, object? parameter, CultureInfo culture) =>
-        Loc.F((string)parameter!, values);
-
-    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
+        values.Contains(DependencyProperty.UnsetValue) ? string.Empty : Loc.F((string)parameter!, values);
 
     public object[] ConvertBack(object? value, Type[] targetTypes, object? parameter, CultureInfo culture) =>
         throw new NotSupportedException();
