@@ -461,8 +461,8 @@ public sealed class SessionDeviceInfo {
     /// <summary>Resume guard: a persisted session may only ride with the same machine.
     /// Model alone isn't enough — one model ships with several CPUs.</summary>
     public bool Matches(SystemSpecs specs) =>
-        string.Equals(Model.Trim(), specs.Model.Trim(), StringComparison.OrdinalIgnoreCase) &&
-        string.Equals(Cpu.Trim(), specs.CpuName.Trim(), StringComparison.OrdinalIgnoreCase);
+        string.Equals(Model?.Trim(), specs.Model?.Trim(), StringComparison.OrdinalIgnoreCase) &&
+        string.Equals(Cpu?.Trim(), specs.CpuName?.Trim(), StringComparison.OrdinalIgnoreCase);
 }
 
 /// <summary>The hardware fingerprint submitted with every completed test.
@@ -544,7 +544,7 @@ public sealed class DeviceProfile {
         return new DeviceProfile {
             Name = Clean(JoinParts(TrimVendorSuffix(specs.Manufacturer), Deduplicate(specs.Model))),
             Cpu = Clean(counts),
-            Gpu = Clean(specs.GpuMemoryGB > 0
+            Gpu = Clean(specs.GpuMemoryGB > 0 && IsKnown(specs.GpuName)
                 ? specs.GpuName + " · " + Number(specs.GpuMemoryGB) + " GB"
                 : specs.GpuName),
             Ram = Clean(DescribeRam(specs)),

@@ -189,7 +189,9 @@ public sealed class AudioTestService : IAudioTestService, IDisposable
                 // With i = 30, t = 0.5 and the volume is 0.75.
                 var t = (double)i / steps;
                 _trackReader.Volume = (float)(TrackStartVolume + (TrackEndVolume - TrackStartVolume) * t);
-                await Task.Delay(VolumeRampStepMs, cancellationToken).ConfigureAwait(false);
+                // Back on the caller's thread, like Stop and PlayTrack, so the reader can't be
+                // cleared or disposed between the check and the write.
+                await Task.Delay(VolumeRampStepMs, cancellationToken).ConfigureAwait(true);
             }
         }
         catch (OperationCanceledException)

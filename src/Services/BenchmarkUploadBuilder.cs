@@ -327,8 +327,9 @@ public static class BenchmarkUploadBuilder
             // classification.
             using (var searcher = new ManagementObjectSearcher(
                        "SELECT ChassisTypes FROM Win32_SystemEnclosure"))
+            using (var enclosures = searcher.Get())
             {
-                foreach (var obj in searcher.Get())
+                foreach (var obj in enclosures)
                 {
                     // WMI exposes ChassisTypes as a uint16 array, and an instance whose value is
                     // not that shape (such as null) adds nothing.

@@ -148,8 +148,8 @@ public static class DisplayInfoService
 
     /// <summary>
     /// Maps an output technology code to a label and whether the connection is built in: for
-    /// example 5 gives ("HDMI", false), 11 and 17 both give ("eDP", true), and any unlisted code
-    /// gives (null, false).
+    /// example 5 gives ("HDMI", false), 11 and 0x80000000 both give ("eDP", true), and any
+    /// unlisted code gives (null, false), as does 17, the indirect virtual kind.
     /// </summary>
     internal static (string? Connection, bool IsInternal) DescribeConnection(uint technology) => technology switch
     {
@@ -160,8 +160,8 @@ public static class DisplayInfoService
         10 => ("DisplayPort", false),
         11 => ("eDP", true),
         13 => ("UDI", true),
-        16 => ("Miracast", false),
-        17 => ("eDP", true),
+        15 => ("Miracast", false),
+        17 => (null, false),
         0x80000000 => ("eDP", true),
         _ => (null, false)
     };

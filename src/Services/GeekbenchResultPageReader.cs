@@ -145,15 +145,16 @@ namespace GallaVia.Services
                 bool closedByUser = false;
                 window.Closed += (_, _) => closedByUser = true;
 
+                // The linked token fires on the caller's cancellation or on the window closing, so
+                // the polling delay in ReadFromAsync stops at once. It is disposed only after the
+                // finally below has closed the window.
+                using var closedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                window.Closed += (_, _) => closedCts.Cancel();
+
                 try
                 {
                     window.Show();
                     await webView.EnsureCoreWebView2Async(environment).ConfigureAwait(true);
-
-                    // The linked token fires on the caller's cancellation or on the window
-                    // closing, so the polling delay in ReadFromAsync stops at once.
-                    using var closedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                    window.Closed += (_, _) => closedCts.Cancel();
 
                     try
                     {

@@ -874,6 +874,7 @@ public class MainViewModel : ViewModelBase
         var isFullTest = modules is null;
         IsBusy = true;
         StatusMessage = Loc.T("Main.CheckingPoints");
+        RaiseAllStartCommandsCanExecuteChanged();
 
         try
         {
@@ -920,6 +921,7 @@ public class MainViewModel : ViewModelBase
         finally
         {
             IsBusy = false;
+            RaiseAllStartCommandsCanExecuteChanged();
         }
     }
 

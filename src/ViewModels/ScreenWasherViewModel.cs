@@ -227,12 +227,14 @@ public class ScreenWasherViewModel : ViewModelBase
     {
         get
         {
+            // Whole hours stay in the minutes, so 65 minutes reads "65:00".
+            static string Clock(double seconds) => $"{(int)(seconds / 60)}:{(int)(seconds % 60):00}";
             if (_totalDuration is not { } total)
-                return Loc.F("Washer.Elapsed", TimeSpan.FromSeconds(_elapsedSeconds).ToString(@"m\:ss"));
+                return Loc.F("Washer.Elapsed", Clock(_elapsedSeconds));
             // Clamped at 0 so the tick that crosses the deadline never shows a negative time. With
             // 300 s total and 204.5 s elapsed, 95.5 s formats as "1:35".
             var remaining = Math.Max(0, total.TotalSeconds - _elapsedSeconds);
-            return Loc.F("Washer.Left", TimeSpan.FromSeconds(remaining).ToString(@"m\:ss"));
+            return Loc.F("Washer.Left", Clock(remaining));
         }
     }
 

@@ -208,6 +208,9 @@ public class StorageBenchmarkViewModel : ViewModelBase
         // listeners see a blank run view.
         ThroughputHistory.Clear();
         ChartMaximum = InitialChartMaximum;
+        CurrentPhase = null;
+        ProgressFraction = null;
+        CurrentThroughputMBps = 0;
         SetFailure(null, null);
         Result = null;
         IsShowingResults = false;

@@ -147,6 +147,7 @@ public class RulesTests
         Assert.Contains("Dell (DEL 1234)", values);
         Assert.Contains("8-bit", values);
         Assert.Contains(values, v => v.StartsWith("sRGB 100% · DCI-P3 "));
+        Assert.False(DisplayInfoService.DescribeConnection(17).IsInternal);
 
         var broken = Edid();
         broken[0] = 0x01;

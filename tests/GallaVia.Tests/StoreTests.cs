@@ -35,6 +35,7 @@ public class StoreTests
         Assert.NotNull(resumed);
         Assert.Equal(session.SessionId, resumed.SessionId);
         Assert.Equal([TestModule.CpuBenchmark, TestModule.GpuBenchmark], resumed.RemainingModules);
+        Assert.False(SessionDeviceInfo.From(new SystemSpecs { CpuName = null! }).Matches(new SystemSpecs()));
 
         session.CompletedSteps = ["ram", "cpu", "gpu"];
         store.Save(session);

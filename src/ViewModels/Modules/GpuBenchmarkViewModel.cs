@@ -208,13 +208,13 @@ namespace GallaVia.ViewModels.Modules
                 _isFinished = true;
                 OnPropertyChanged(nameof(StageLabel));
                 // Stops the sensor loop and waits for it, so nothing updates the histories or
-                // _lastSnapshot after the module returns; the loop's cancellation exception is
-                // swallowed.
+                // _lastSnapshot after the module returns; whatever exception ended the loop is
+                // swallowed, so a failed sensor read never replaces the run's outcome.
                 sensorCts.Cancel();
                 if (sensorTask is not null)
                 {
                     try { await sensorTask.ConfigureAwait(true); }
-                    catch (OperationCanceledException) { }
+                    catch (Exception) { }
                 }
             }
         }

@@ -63,9 +63,10 @@ public class MicCameraViewModel : TestModuleViewModelBase
         get => _selectedCameraIndex;
         set
         {
-            // Before the camera has started, a new index is only stored, and ExecuteAsync's Start
-            // call uses it.
-            if (SetField(ref _selectedCameraIndex, value) && _cameraStarted)
+            // Before the module runs, a new index is only stored, and ExecuteAsync's Start call
+            // uses it. While it runs, a camera that failed to start can be started this way.
+            if (SetField(ref _selectedCameraIndex, value)
+                && (_cameraStarted || (Status == ModuleStatus.Running && !IsCameraBypassed)))
                 RestartCamera(value);
         }
     }
@@ -228,6 +229,7 @@ public class MicCameraViewModel : TestModuleViewModelBase
         try
         {
             _cameraService.Start(deviceIndex);
+            _cameraStarted = true;
             // Switching back to a live device clears a prior "no device" notice.
             CameraError = null;
         }
