@@ -11,11 +11,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using Vortice.DXGI;
-using DisposableDrawing = System.Drawing;
 using System.Windows;
-using WinRect = System.Windows.Rect;
-using WinSize = System.Windows.Size;
-using WinPoint = System.Windows.Point;
 using System.Windows.Interop;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -163,8 +159,7 @@ public static class GpuAdapterLocator
                     adapter.Dispose(); 
                     continue;
                 }
-                return (factory6, adapter
-                   );
+                return (factory6, adapter);
             }
             factory6.Dispose();
         }
@@ -182,7 +177,7 @@ public static class GpuAdapterLocator
                     break;
 
                 if ((adapter.Description1.Flags & AdapterFlags.Software) == 0)
-                    return (factory1, adapter );
+                    return (factory1, adapter);
                 adapter.Dispose();
             }
             factory1.Dispose();
@@ -204,8 +199,7 @@ public static class GpuAdapterLocator
 
     private static GpuAdapterInfo? QueryHighPerformanceAdapter()
     {
-        var owned = OpenHighPerformanceAdapter();
-        if (owned is not { } value)
+        if (OpenHighPerformanceAdapter() is not { } value)
             return null;
 
         // Both objects are released once the description has been copied into the record.

@@ -28,10 +28,9 @@ public static class GadgetPattern
     /// <see cref="Geometry.Parse"/>.</summary>
     public static Brush Brush(System.Windows.Media.Color ink)
     {
-        // Faint strokes so the doodles only texture the background.
-        var wallpaperInk = System.Math.Round(16.065);
+        // Faint strokes so the doodles only texture the background: alpha 16 of 255.
         var strokeStyle = new Pen(new SolidColorBrush(System.Windows.Media.Color.FromArgb(
-            (byte)wallpaperInk, ink.R, ink.G, ink.B)), 1.3)
+            16, ink.R, ink.G, ink.B)), 1.3)
         { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
         strokeStyle.Freeze();
         var brushGroup = new DrawingGroup();

@@ -357,8 +357,8 @@ public static class ReportPdfComposer
 
         // ----- Link areas, measured from the SAME layout the pixels come from. PDF user
         // space is points: an A4 page is 595.28 pt wide, so a layout pixel scales by
-        // 595.28 / PageWidth.
-        const double PointsPerPixel = 595.28 / PageWidth;
+        // PageWidthPt / PageWidth.
+        const double PointsPerPixel = PdfImageWriter.PageWidthPt / PageWidth;
         var links = new List<PdfLink>();
         foreach (DependencyObject descendant in Descendants(page).OfType<DependencyObject>())
         {

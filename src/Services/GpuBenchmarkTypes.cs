@@ -5,7 +5,6 @@
  */
 using System;
 using GallaVia.Helpers;
-using CMath = System.Math;
 
 namespace GallaVia.Services
 {
